@@ -223,7 +223,9 @@ namespace LicenseKeyManagement
 				"&computerinfo=" + Uri.EscapeDataString(ComputerInfo) +
 				"&computerid=" + Uri.EscapeDataString(ComputerID);
 
-			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://licensing.example/prod/licensekeygenerator?" + request);
+			// LICENSE_SERVER_URL, when set, points the request at another licence server.
+			string server = Environment.GetEnvironmentVariable("LICENSE_SERVER_URL") ?? "https://licensing.example/prod/licensekeygenerator";
+			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(server + "?" + request);
 			webRequest.UserAgent = "LicenseKeyEngine_v1";
 			webRequest.Headers = new WebHeaderCollection();
 			webRequest.Headers.Add("X-Api-Key", "YOUR_API_KEY");
