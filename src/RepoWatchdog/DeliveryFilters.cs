@@ -46,29 +46,31 @@ namespace RepoWatchdog
 
 				log.Debug(body);
 				
-				MailMessage message = new MailMessage(
+				using (MailMessage message = new MailMessage(
 					options.MessageFrom,
-					options.MessageTo);
+					options.MessageTo)) {
 				
-				message.Subject = subject;
-				message.Body = body;
-				// The template output is sent as HTML.
-				message.IsBodyHtml = true;
+					message.Subject = subject;
+					message.Body = body;
+					// The template output is sent as HTML.
+					message.IsBodyHtml = true;
 				
-				SmtpClient client = new SmtpClient(
-					options.SmtpServer, 
-					options.SmtpPort);
+					using (SmtpClient client = new SmtpClient(
+						options.SmtpServer, 
+						options.SmtpPort)) {
 
-				client.UseDefaultCredentials = false;
-				// Credentials are sent only when a username is configured. Otherwise the
-				// connection is made without authentication.
-				if (options.SmtpUsername != null) {
-					client.Credentials = new NetworkCredential(options.SmtpUsername, options.SmtpPassword);
-				}
-				// TLS is on unless explicitly disabled in the options.
-				client.EnableSsl = !options.SmtpDisableSSL;
+						client.UseDefaultCredentials = false;
+						// Credentials are sent only when a username is configured. Otherwise the
+						// connection is made without authentication.
+						if (options.SmtpUsername != null) {
+							client.Credentials = new NetworkCredential(options.SmtpUsername, options.SmtpPassword);
+						}
+						// TLS is on unless explicitly disabled in the options.
+						client.EnableSsl = !options.SmtpDisableSSL;
 				
-				client.Send(message);
+						client.Send(message);
+					}
+				}
 				
 				log.Info("Email sent.");
 				return "";

@@ -284,10 +284,10 @@ namespace RepoWatchdog
 
         #region Batch
         /// <summary>
-        /// The pattern only requires the text to appear somewhere in the argument and does not
+        /// The pattern requires the whole argument to be two yyyymmdd dates but does not
         /// check calendar validity. Impossible dates are reported by StartDate and EndDate.
         /// </summary>
-        [RegexValueArgument('b', "batch", "20[0-9]{6}-20[0-9]{6}", Description = "Get the repository changes between the given dates.", Example = "20170516-20170517")]
+        [RegexValueArgument('b', "batch", "^20[0-9]{6}-20[0-9]{6}$", Description = "Get the repository changes between the given dates.", Example = "20170516-20170517")]
         public string Dates { get; set; }
 
         /// <summary>
