@@ -160,7 +160,7 @@ namespace RepoWatchdog
                 }
                 else
                 {
-                    prev_groupid = GetGroupID(rows[i-1]) as string;
+                    prev_groupid = GetGroupID(rows[i-1]);
                 }
 
                 if (GetGroupID(rows[i]).Equals(prev_groupid))

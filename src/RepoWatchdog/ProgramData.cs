@@ -176,7 +176,7 @@ namespace RepoWatchdog
                     }
                     else
                     {
-                        result += new string(c, 1);
+                        result += c;
                     }
                 }
                 return result;
