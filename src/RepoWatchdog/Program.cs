@@ -494,13 +494,13 @@ namespace RepoWatchdog
                 // try to load the log4net config from default App.config
                 XmlConfigurator.Configure();
 
-                CommandLineParser.CommandLineParser printer = new CommandLineParser.CommandLineParser();
-                printer.ShowUsageHeader = ProgramData.AssemblyProduct + ".exe" + Environment.NewLine + ProgramData.AssemblyCopyright + " " + ProgramData.AssemblyCompany;
+                CommandLineParser.CommandLineParser parser = new CommandLineParser.CommandLineParser();
+                parser.ShowUsageHeader = ProgramData.AssemblyProduct + ".exe" + Environment.NewLine + ProgramData.AssemblyCopyright + " " + ProgramData.AssemblyCompany;
 
-                printer.ShowUsageFooter = DefaultProgramOptions.Get();
-                printer.ShowUsageCommands.Clear();
+                parser.ShowUsageFooter = DefaultProgramOptions.Get();
+                parser.ShowUsageCommands.Clear();
 
-                printer.ExtractArgumentAttributes(Options);
+                parser.ExtractArgumentAttributes(Options);
 
                 // Help is checked before parsing so that usage can be shown even when other
                 // arguments would fail validation.
@@ -508,12 +508,12 @@ namespace RepoWatchdog
                 {
                     if ((arg == "-h") || (arg == "--help"))
                     {
-                        printer.ShowUsage();
+                        parser.ShowUsage();
                         return 0;
                     }
                 }
 
-                printer.ParseCommandLine(args);
+                parser.ParseCommandLine(args);
 
                 // check for wrong combination of command line arguments
                 Options.Validate();
